@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Net.Sockets;
+using System.Threading;
+using System.IO;
+using System.Runtime.Serialization.Json;
+using System.Reflection;
+using log4net;
+
+namespace DaltaLin.AppServer
+{
+    public class HandleClient
+    {
+        //Logging
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        TcpClient clientSocket;
+        String clNo;
+
+        LinkedList<Common.Packet> computerList;
+
+        public void startClient(TcpClient inClientSocket, string clientNo,
+                                LinkedList<Common.Packet> computers)
+        {
+            this.clientSocket = inClientSocket;
+            this.clNo = clientNo;
+            this.computerList = computers;
+            Thread thisThread = new Thread(talkToClient);
+            thisThread.Name = clientNo;
+            thisThread.Start();
+        }
+
+        private void talkToClient()
+        {
+            Byte[] bytes = new Byte[1024];
+            String jsonData;
+            DataContractJsonSerializer _jsSerializer = new DataContractJsonSerializer(typeof(Common.Packet));
+            Boolean newClient = true;
+
+            try
+            {
+                NetworkStream networkStream = clientSocket.GetStream();
+                networkStream.Read(bytes, 0, 1024);
+                jsonData = System.Text.Encoding.ASCII.GetString(bytes);
+                log.Info ("jsonData: " + jsonData);
+
+                int _endIdx = jsonData.IndexOf('}');
+                if (_endIdx == -1)
+                {
+                    clientSocket.Close();
+                    log.Error ("non-Json data received");
+                    return;
+                }
+                jsonData = jsonData.Substring(0, _endIdx);
+                jsonData = jsonData + "}";
+                MemoryStream memStream = new MemoryStream(Encoding.ASCII.GetBytes(jsonData));
+                Common.Packet _c = _jsSerializer.ReadObject(memStream) as Common.Packet;
+                log.InfoFormat(" >> From Client {0}; action={1}: machineName={2}: SessionId={3}; WakeURI={4}; WakeState={5}", clNo,
+                                                            _c.action, _c.machineName, _c.SessionId, _c.WakeURI, _c.WakeState);
+                clientSocket.Close();
+
+                switch (_c.action)
+                {
+                    case ((int)Common.Constants.action.CLIENT_INFO):
+                        lock (LockHolder.Lock)
+                        {
+                            foreach (Common.Packet _p in computerList)
+                            {
+                                if (_c.machineName == _p.machineName)
+                                {
+                                    _p.SessionId = _c.SessionId;
+                                    _p.WakeURI = _c.WakeURI;
+                                    _p.WakeState = _c.WakeState;
+                                    newClient = false;
+                                    ComputerListInfo.SessionUpdated = true;
+                                }
+                            }
+                            if (newClient != false) {
+                                if (_c.SessionId != Guid.Empty) {
+                                    computerList.AddLast(_c);
+                                    log.InfoFormat(" >> Client {0} added", clNo);
+                                    ComputerListInfo.Updated = true;
+                                }
+                            } else {
+                                log.InfoFormat(" >> Client {0} information updated", clNo);
+                            }
+                        }
+                        break;
+                    case ((int)Common.Constants.action.CLIENT_DOWN):
+                        lock (LockHolder.Lock)
+                        {
+                            foreach (Common.Packet _p in computerList)
+                            {
+                                if (_c.machineName == _p.machineName)
+                                {
+                                    computerList.Remove(_p);
+                                    ComputerListInfo.Updated = true;
+                                    break;
+                                }
+                            }
+                        }
+                        break;
+                }
+            }
+            catch (Exception ex) {
+                log.Error (" >> " + ex.ToString());
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace DaltaLin.AppServer
+{
+    public class LockHolder
+    {
+        public static Object Lock = new Object();
+    }
+}

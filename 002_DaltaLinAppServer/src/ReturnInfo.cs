@@ -1,0 +1,7 @@
+namespace DaltaLin.AppServer
+{
+    public class ReturnInfo
+    {
+        public static string Result = "No Error";
+    }
+}
