@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using DaltaLin.Common;
-using DaltaLin.Common.Interfaces;
 
 namespace DaltaLin.AppServer
 {

@@ -1,0 +1,8 @@
+namespace DaltaLin.Common
+{
+    public class ContextInfo
+    {
+        public int MaxSecondsInS0 { get; set; }
+        public int SecondsNextNoWakeDuration { get; set; }
+    }
+}
