@@ -299,9 +299,7 @@ namespace DaltaLin.AppServer
                                 Target_Wake_Btn.IsEnabled = false;
                               
                                 String MessageString = "machine cannot be woken for: " + item.WakeableIn.ToString() + " seconds\r\nPlease wait that time and click Status Button again";
-                                // The reply text is passed as the message and the countdown text
-                                // as the caption.
-                                MessageBox.Show(ReturnInfo.Result, MessageString);
+                                MessageBox.Show(MessageString, "Status Request");
                             }
                         }
                         break;
@@ -384,7 +382,7 @@ namespace DaltaLin.AppServer
                                     Generic_Wake_Btn.IsEnabled = false;
                                     Target_Wake_Btn.IsEnabled = false;
                                     String MessageString = "machine cannot be woken for: " + retSession.WakeableIn.ToString() + " seconds\r\nPlease wait that time and click Status Button again";
-                                    MessageBox.Show(ReturnInfo.Result, MessageString);
+                                    MessageBox.Show(MessageString, "Status Request");
                                 }
                                 }
                             else
@@ -568,6 +566,18 @@ namespace DaltaLin.AppServer
 
         private void Computer_List_Dblclk(object sender, MouseButtonEventArgs e)
         {
+            if (this.ComputerList.HasItems && this.ComputerList.SelectedItem != null)
+            {
+                String selectedItem = ComputerList.SelectedItem.ToString();
+                foreach (Client item in clientList)
+                {
+                    if (item.machineName == selectedItem)
+                    {
+                        new Computer(item, appId).Show();
+                        break;
+                    }
+                }
+            }
         }
         
         /// <summary>

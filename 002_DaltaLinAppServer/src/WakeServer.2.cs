@@ -55,8 +55,8 @@ namespace DaltaLin.AppServer
         /// <param name="wakeServer">Wake Service obtained from discovery</param>
         public WakeServer(string wakeServer)
         {
-            WakeRequestApiKey = "REPLACE_WITH_API_KEY_ID";
-            WakeRequestSecretKey = "REPLACE_WITH_BASE64_SECRET_KEY";
+            WakeRequestApiKey = System.Configuration.ConfigurationManager.AppSettings["WakeRequestApiKey"];
+            WakeRequestSecretKey = System.Configuration.ConfigurationManager.AppSettings["WakeRequestSecretKey"];
             this.wakeServer = wakeServer;
         }
 
