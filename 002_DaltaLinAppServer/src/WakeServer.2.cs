@@ -208,10 +208,11 @@ namespace DaltaLin.AppServer
             request.KeepAlive = HttpKeepAlive;
 
             DataContractSerializer serializer = new DataContractSerializer(typeof(WakeupRequest));
-            serializer.WriteObject(request.GetRequestStream(), new WakeupRequest(message));
 
             try
             {
+                using (Stream requestStream = request.GetRequestStream())
+                    serializer.WriteObject(requestStream, new WakeupRequest(message));
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
                     if (response.StatusCode == HttpStatusCode.NoContent)
@@ -302,6 +303,8 @@ namespace DaltaLin.AppServer
                         + errorResponse.Headers.Get("X-SubStatusCode") + CRLF;
                 else ReturnInfo.Result = wex.Message;
                 log.Info(ReturnInfo.Result);
+                if (errorResponse != null)
+                    errorResponse.Close();
             }
             catch (Exception ex)
             {
@@ -374,6 +377,8 @@ namespace DaltaLin.AppServer
                         + errorResponse.Headers.Get("X-SubStatusCode") + CRLF;
                 else ReturnInfo.Result = wex.Message;
                 log.Info(ReturnInfo.Result);
+                if (errorResponse != null)
+                    errorResponse.Close();
             }
             catch (Exception ex)
             {

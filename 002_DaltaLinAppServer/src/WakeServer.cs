@@ -131,8 +131,9 @@ namespace DaltaLin.AppServer
             webRequest.KeepAlive = HttpKeepAlive;
 
             var serializer = new DataContractSerializer(typeof(WakeupRequest));
-            serializer.WriteObject(webRequest.GetRequestStream(), new WakeupRequest(message));
             try {
+                using (Stream requestStream = webRequest.GetRequestStream())
+                    serializer.WriteObject(requestStream, new WakeupRequest(message));
                 using (HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse()) 
                 {
                     if (response.StatusCode == HttpStatusCode.NoContent)
