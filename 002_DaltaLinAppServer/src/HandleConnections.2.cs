@@ -60,11 +60,19 @@ namespace DaltaLin.AppServer
             catch (WebException e)
             {
                 log.Error("WebException",e);
+                stopConnections();
                 return false;
             }
             catch (SocketException e)
             {
                 log.Error("SocketException",e);
+                stopConnections();
+                return false;
+            }
+            catch (HttpListenerException e)
+            {
+                log.Error("HttpListenerException", e);
+                stopConnections();
                 return false;
             }
             hcThread = new Thread(connectionHandler);
@@ -74,14 +82,22 @@ namespace DaltaLin.AppServer
 
         public void ProcessNotification(IAsyncResult iar)
         {
-            HttpListenerContext context = notificationListener.EndGetContext(iar);
-            log.Info(" >>> New notification received:");
-            log.Info(" >>> Request uri:"+context.Request.RawUrl);
-            ComputerListInfo.NotificationReceived = true;
-            context.Response.StatusCode = 200;
-            context.Response.ContentLength64 = 0;
-            context.Response.OutputStream.Close();
-            notificationListener.BeginGetContext(new AsyncCallback(ProcessNotification), null);
+            try
+            {
+                HttpListenerContext context = notificationListener.EndGetContext(iar);
+                log.Info(" >>> New notification received:");
+                log.Info(" >>> Request uri:"+context.Request.RawUrl);
+                ComputerListInfo.NotificationReceived = true;
+                context.Response.StatusCode = 200;
+                context.Response.ContentLength64 = 0;
+                context.Response.OutputStream.Close();
+            }
+            catch (Exception e)
+            {
+                log.Error("Notification", e);
+            }
+            if (notificationListener.IsListening)
+                notificationListener.BeginGetContext(new AsyncCallback(ProcessNotification), null);
         }
 
         public void stopConnections()
@@ -89,6 +105,10 @@ namespace DaltaLin.AppServer
             if (serverSocket != null)
             {
                 serverSocket.Stop();
+            }
+            if (notificationListener != null)
+            {
+                notificationListener.Close();
             }
         }
 

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Web.Util;
 using DaltaLin.AppServer;
@@ -78,6 +80,9 @@ namespace DaltaLin.Tests
             Tuple<bool, string> relayed = NextWakeEvent();
             Assert.True(relayed.Item1);
             Assert.Equal("rw", Encoding.UTF8.GetString(Convert.FromBase64String(relayed.Item2)));
+
+            Assert.False(new WakeServer("http://127.0.0.1:1/sessions").WakeWithMessage(platform.Wake.SessionId, Guid.Empty, ""));
+            Assert.NotEqual("Generic Wake Sent", ReturnInfo.Result);
         }
 
         [Fact]
@@ -102,6 +107,21 @@ namespace DaltaLin.Tests
             {
                 connections.stopConnections();
             }
+
+            // When the notification listener cannot start, the server reports it and frees its port.
+            TcpListener port80 = new TcpListener(IPAddress.Parse(ConnectionInfo.ServerIP), 80);
+            port80.Start();
+            try
+            {
+                Assert.False(new HandleConnections(true).startConnections(clientList));
+            }
+            finally
+            {
+                port80.Stop();
+            }
+            TcpListener serverPort = new TcpListener(IPAddress.Parse(ConnectionInfo.ServerIP), 18889);
+            serverPort.Start();
+            serverPort.Stop();
         }
 
         [Fact]
