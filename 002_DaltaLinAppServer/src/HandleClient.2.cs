@@ -43,8 +43,11 @@ namespace DaltaLin.AppServer
             try
             {
                 NetworkStream networkStream = clientSocket.GetStream();
-                networkStream.Read(bytesFrom, 0, 1024);
-                dataFromClient = System.Text.Encoding.ASCII.GetString(bytesFrom);
+                StringBuilder received = new StringBuilder();
+                int count;
+                while ((count = networkStream.Read(bytesFrom, 0, 1024)) > 0)
+                    received.Append(System.Text.Encoding.ASCII.GetString(bytesFrom, 0, count));
+                dataFromClient = received.ToString();
                 log.Info("jsonData: " + dataFromClient);
                 int i = dataFromClient.IndexOf('}');
                 if (i == -1)
@@ -132,6 +135,7 @@ namespace DaltaLin.AppServer
             }
             catch (Exception ex)
             {
+                clientSocket.Close();
                 log.Error(" >> " + ex.ToString());
             }
         }

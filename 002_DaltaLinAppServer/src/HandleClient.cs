@@ -41,8 +41,11 @@ namespace DaltaLin.AppServer
             try
             {
                 NetworkStream networkStream = clientSocket.GetStream();
-                networkStream.Read(bytes, 0, 1024);
-                jsonData = System.Text.Encoding.ASCII.GetString(bytes);
+                StringBuilder received = new StringBuilder();
+                int count;
+                while ((count = networkStream.Read(bytes, 0, 1024)) > 0)
+                    received.Append(System.Text.Encoding.ASCII.GetString(bytes, 0, count));
+                jsonData = received.ToString();
                 log.Info ("jsonData: " + jsonData);
 
                 int _endIdx = jsonData.IndexOf('}');
@@ -104,6 +107,7 @@ namespace DaltaLin.AppServer
                 }
             }
             catch (Exception ex) {
+                clientSocket.Close();
                 log.Error (" >> " + ex.ToString());
             }
         }
