@@ -24,7 +24,7 @@ namespace DaltaLin.AppServer
         private static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodInfo.GetCurrentMethod().DeclaringType);
         /// <summary>
         /// Static and shared with HandleConnections, which fills it from its own threads while the
-        /// UI thread enumerates it here; the list itself has no locking.
+        /// UI thread enumerates it here; both sides take LockHolder.Lock around each use.
         /// </summary>
         private static LinkedList<Client> clientList = new LinkedList<Client>();
         private static Guid appId;
@@ -124,6 +124,7 @@ namespace DaltaLin.AppServer
             {
                 String selectedItem = ComputerList.SelectedItem.ToString();
 
+                lock (LockHolder.Lock)
                 foreach (Client item in clientList)
                 {
                     if (item.machineName == selectedItem)
@@ -152,6 +153,7 @@ namespace DaltaLin.AppServer
             Status_Btn.IsEnabled = false;
             Delete_Btn.IsEnabled = false;
 
+            lock (LockHolder.Lock)
             foreach (Client item in clientList)
             {
                 ComputerList.Items.Add(item.machineName);
@@ -193,6 +195,7 @@ namespace DaltaLin.AppServer
 
                 String selectedItem = ComputerList.SelectedItem.ToString();
 
+                lock (LockHolder.Lock)
                 foreach (Client item in clientList)
                 {
                     if (item.machineName == selectedItem)
@@ -258,6 +261,7 @@ namespace DaltaLin.AppServer
             {
                 String selectedItem = ComputerList.SelectedItem.ToString();
 
+                lock (LockHolder.Lock)
                 foreach (Client item in clientList)
                 {
                     if (item.machineName == selectedItem)
@@ -318,6 +322,7 @@ namespace DaltaLin.AppServer
             {
                 String selectedItem = ComputerList.SelectedItem.ToString();
 
+                lock (LockHolder.Lock)
                 foreach (Client item in clientList)
                 {
                     if (item.machineName == selectedItem)
@@ -412,6 +417,7 @@ namespace DaltaLin.AppServer
             if (this.ComputerList.HasItems && this.ComputerList.SelectedItem != null)
             {
                 String selectedItem = ComputerList.SelectedItem.ToString();
+                lock (LockHolder.Lock)
                 foreach (Client item in clientList)
                 {
                     if (item.machineName == selectedItem)
@@ -468,6 +474,7 @@ namespace DaltaLin.AppServer
             {
                 String selectedItem = ComputerList.SelectedItem.ToString();
 
+                lock (LockHolder.Lock)
                 foreach (Client item in clientList)
                 {
                     if (item.machineName == selectedItem)
@@ -519,6 +526,7 @@ namespace DaltaLin.AppServer
             if (this.ComputerList.HasItems && this.ComputerList.SelectedItem != null)
             {
                 String selectedItem = ComputerList.SelectedItem.ToString();
+                lock (LockHolder.Lock)
                 foreach (Client item in clientList)
                 {
                     if (item.machineName == selectedItem)
@@ -569,6 +577,7 @@ namespace DaltaLin.AppServer
             if (this.ComputerList.HasItems && this.ComputerList.SelectedItem != null)
             {
                 String selectedItem = ComputerList.SelectedItem.ToString();
+                lock (LockHolder.Lock)
                 foreach (Client item in clientList)
                 {
                     if (item.machineName == selectedItem)
@@ -596,6 +605,7 @@ namespace DaltaLin.AppServer
             {
                 String selectedItem = ComputerList.SelectedItem.ToString();
 
+                lock (LockHolder.Lock)
                 foreach (Client item in clientList)
                 {
                     if (item.machineName == selectedItem)
@@ -635,6 +645,7 @@ namespace DaltaLin.AppServer
                 {
                     // Removing from a LinkedList invalidates its enumerator, so the break straight
                     // after Remove is required; going on with the loop would throw.
+                    lock (LockHolder.Lock)
                     foreach (Client item in clientList)
                     {
                         if (item.machineName == selectedItem)

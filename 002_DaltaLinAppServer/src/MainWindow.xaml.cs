@@ -96,7 +96,7 @@ namespace DaltaLin.AppServer
                 {
                     GUIUpdateDelegate d = new GUIUpdateDelegate(UpdateStatus);
                     this.Dispatcher.BeginInvoke(d);
-                    ComputerListInfo.Updated = false;
+                    ComputerListInfo.SessionUpdated = false;
                 }
             }
         }
@@ -116,6 +116,7 @@ namespace DaltaLin.AppServer
             {
                 string machineName = ComputerList.SelectedItem.ToString();
 
+                lock (LockHolder.Lock)
                 foreach (Packet pkt in computerList)
                 {
                     // Matching is by machine name. If names repeat, the last matching entry's
@@ -148,6 +149,7 @@ namespace DaltaLin.AppServer
                 ComputerList.Items.Clear();
             }
             
+            lock (LockHolder.Lock)
             foreach (Packet pkt in computerList)
             {
                 ComputerList.Items.Add(pkt.machineName);
@@ -192,6 +194,7 @@ namespace DaltaLin.AppServer
             {
                 string machineName = ComputerList.SelectedItem.ToString();
 
+                lock (LockHolder.Lock)
                 foreach (Packet pkt in computerList)
                 {
                     if (pkt.machineName == machineName)
@@ -261,6 +264,7 @@ namespace DaltaLin.AppServer
             if (ComputerList.HasItems && ComputerList.SelectedItem != null)
             {
                 string machineName = ComputerList.SelectedItem.ToString();
+                lock (LockHolder.Lock)
                 foreach (Packet pkt in computerList)
                 {
                     if (pkt.machineName == machineName)
@@ -361,6 +365,7 @@ namespace DaltaLin.AppServer
             {
                 string machineName = ComputerList.SelectedItem.ToString();
                 WakeServer ws = null;
+                lock (LockHolder.Lock)
                 foreach (Packet pkt in computerList)
                 {
                     if (pkt.machineName == machineName)
@@ -420,6 +425,7 @@ namespace DaltaLin.AppServer
                 string machineName = ComputerList.SelectedItem.ToString();
 
                 WakeServer ws = null;
+                lock (LockHolder.Lock)
                 foreach (Packet pkt in computerList)
                 {
                     if (pkt.machineName == machineName)
@@ -468,6 +474,7 @@ namespace DaltaLin.AppServer
                 string machineName = ComputerList.SelectedItem.ToString();
 
                 WakeServer ws = null;
+                lock (LockHolder.Lock)
                 foreach (Packet pkt in computerList)
                 {
                     if (pkt.machineName == machineName)
@@ -515,6 +522,7 @@ namespace DaltaLin.AppServer
                 string machineName = ComputerList.SelectedItem.ToString();
 
                 WakeServer ws = null;
+                lock (LockHolder.Lock)
                 foreach (Packet pkt in computerList)
                 {
                     if (pkt.machineName == machineName)
@@ -561,6 +569,7 @@ namespace DaltaLin.AppServer
             {
                 string machineName = ComputerList.SelectedItem.ToString();
 
+                lock (LockHolder.Lock)
                 foreach (Packet pkt in computerList)
                 {
                     if (pkt.machineName == machineName)
