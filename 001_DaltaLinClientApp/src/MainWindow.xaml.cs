@@ -270,16 +270,18 @@ namespace DaltaLin.ClientApp
                 {
                     try
                     {
-                        TcpClient tcpc = new TcpClient();
-                        tcpc.Connect(serverIP, Convert.ToInt32(serverPort));
-                        string message = "Sending SessionInfo to DaltaLin.AppServer...";
-                        dumpMessageToGUI(message);
-                        log.Info(message);
-                        NetworkStream ns = tcpc.GetStream();
-                        // Each connection carries exactly one JSON-serialized Packet; closing the
-                        // client ends it.
-                        js.WriteObject(ns, wTxPacket);
-                        tcpc.Close();
+                        using (TcpClient tcpc = new TcpClient())
+                        {
+                            tcpc.Connect(serverIP, Convert.ToInt32(serverPort));
+                            string message = "Sending SessionInfo to DaltaLin.AppServer...";
+                            dumpMessageToGUI(message);
+                            log.Info(message);
+                            NetworkStream ns = tcpc.GetStream();
+                            // Each connection carries exactly one JSON-serialized Packet; closing the
+                            // client ends it.
+                            js.WriteObject(ns, wTxPacket);
+                            tcpc.Close();
+                        }
                         // This is set only after a successful send, and OnClosing sends Delete
                         // only when it is true.
                         serverConnected = true;
@@ -455,13 +457,15 @@ namespace DaltaLin.ClientApp
                     {
                         try
                         {
-                            TcpClient tcpc = new TcpClient();
-                            tcpc.Connect(serverIP, Convert.ToInt32(serverPort));
-                            message = "Sending Delete to DaltaLin.AppServer...";
-                            log.Info(message);
-                            NetworkStream ns = tcpc.GetStream();
-                            js.WriteObject(ns, wTxPacket);
-                            tcpc.Close();
+                            using (TcpClient tcpc = new TcpClient())
+                            {
+                                tcpc.Connect(serverIP, Convert.ToInt32(serverPort));
+                                message = "Sending Delete to DaltaLin.AppServer...";
+                                log.Info(message);
+                                NetworkStream ns = tcpc.GetStream();
+                                js.WriteObject(ns, wTxPacket);
+                                tcpc.Close();
+                            }
                             break;
                         }
                         catch (Exception ex)
