@@ -88,8 +88,7 @@ namespace DaltaLin.AppServer
             byte[] key = Convert.FromBase64String(WakeRequestSecretKey);
             Uri uri;
             Uri.TryCreate(baseUrl, UriKind.RelativeOrAbsolute, out uri);
-            var signUrl = (string.Format(SIGNATURE_QUERY, CreateSignature(uri, key)));
-            return baseUrl + signUrl;
+            return baseUrl + string.Format(SIGNATURE_QUERY, CreateSignature(uri, key));
         }
 
         /// <summary>
@@ -141,11 +140,7 @@ namespace DaltaLin.AppServer
         /// <returns><see cref="WakeRequestSession"/> or null if error</returns>
         public WakeRequestSession GetSessionState(Guid sessionId)
         {
-            var baseUrl = WR_SERVER_URL_FORMAT;
-
-            string url = null;
-
-            url = this.CreateSignedUrl(baseUrl, this.wakeServer, sessionId.ToString(), this.WakeRequestApiKey);
+            string url = this.CreateSignedUrl(WR_SERVER_URL_FORMAT, this.wakeServer, sessionId.ToString(), this.WakeRequestApiKey);
 
             if (url == null)
                 return null;
@@ -163,8 +158,7 @@ namespace DaltaLin.AppServer
             {
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
-                    WakeRequestSession returnedSession = (WakeRequestSession)ser.ReadObject(response.GetResponseStream());
-                    return returnedSession;
+                    return (WakeRequestSession)ser.ReadObject(response.GetResponseStream());
                 }
             }
             catch (Exception ex)
@@ -186,11 +180,7 @@ namespace DaltaLin.AppServer
         /// <returns>True if OK, False otherwise</returns>
         public bool WakeWithMessage(Guid sessionId, Guid applicationId, string message)
         {
-            var baseUrl = WR_WAKE_URL_FORMAT;
-
-            string url = null;
-
-            url = this.CreateSignedUrl(baseUrl, this.wakeServer, sessionId.ToString(), this.WakeRequestApiKey, applicationId.ToString());
+            string url = this.CreateSignedUrl(WR_WAKE_URL_FORMAT, this.wakeServer, sessionId.ToString(), this.WakeRequestApiKey, applicationId.ToString());
             
             if (url == null)
             {
@@ -253,11 +243,7 @@ namespace DaltaLin.AppServer
             if (sessionId == Guid.Empty)
                 return false;
 
-            var baseUrl = WR_SUBSCRIBE_URL_FORMAT;
-
-            string url = null;
-
-            url = this.CreateSignedUrl(baseUrl, this.wakeServer, sessionId.ToString(), "", this.WakeRequestApiKey);
+            string url = this.CreateSignedUrl(WR_SUBSCRIBE_URL_FORMAT, this.wakeServer, sessionId.ToString(), "", this.WakeRequestApiKey);
 
             if (url == null)
             {
@@ -329,11 +315,7 @@ namespace DaltaLin.AppServer
         {
             if (sessionId == Guid.Empty) return false;
 
-            var baseUrl = WR_SUBSCRIBE_URL_FORMAT;
-
-            string url = null;
-
-            url = this.CreateSignedUrl(baseUrl, this.wakeServer, sessionId.ToString(), "",this.WakeRequestApiKey);
+            string url = this.CreateSignedUrl(WR_SUBSCRIBE_URL_FORMAT, this.wakeServer, sessionId.ToString(), "",this.WakeRequestApiKey);
 
             if (url == null)
             {
@@ -394,11 +376,7 @@ namespace DaltaLin.AppServer
         /// <returns>True if OK, False otherwise</returns>
         public bool ReadUpdates(LinkedList<DaltaLin.Common.Client> clientList)
         {
-            var baseUrl = WR_UPDATES_URL_FORMAT;
-
-            string url = null;
-
-            url = this.CreateSignedUrl(baseUrl, this.wakeServer, this.WakeRequestApiKey);
+            string url = this.CreateSignedUrl(WR_UPDATES_URL_FORMAT, this.wakeServer, this.WakeRequestApiKey);
 
             if (url == null)
             {
@@ -491,11 +469,7 @@ namespace DaltaLin.AppServer
                 log.Error("No read token found. Call read updates first");
                 return false;
             }
-            var baseUrl = WR_ACK_URL_FORMAT;
-
-            string url = null;
-
-            url = this.CreateSignedUrl(baseUrl, this.wakeServer, HttpUtility.UrlEncode(this.readToken), this.WakeRequestApiKey);
+            string url = this.CreateSignedUrl(WR_ACK_URL_FORMAT, this.wakeServer, HttpUtility.UrlEncode(this.readToken), this.WakeRequestApiKey);
 
             if (url == null)
             {
@@ -506,7 +480,6 @@ namespace DaltaLin.AppServer
             log.Info(" >> AcknowledgeUpdates baseurl = " + url);
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "DELETE";
             request.ContentLength = 0;
 

@@ -18,7 +18,7 @@ namespace DaltaLin.AppServer
         //Wake Request
         private static readonly string SIGNATURE_QUERY = "&signature={0}";
         private static readonly string WR_WAKE_URL_FORMAT = "{0}/{1}/wakerequests?appId={3}&apikeyid={2}";
-        private static readonly string WR_SERVER_URL_FORMAT = "{0}/{1}?APikEYId={2}";
+        private static readonly string WR_SERVER_URL_FORMAT = "{0}/{1}?apikeyid={2}";
         private static bool HttpKeepAlive = true;
 
         public const string CRLF = "\r\n";
@@ -58,11 +58,11 @@ namespace DaltaLin.AppServer
         /// <returns>An SAS signature as a base64-encoded string.</returns>
         public static string CreateSignature(Uri uri, byte[] key)
         {
-            if (uri == (Uri)null)
+            if (uri == null)
             {
                 throw new ArgumentNullException("uri", "uri is required");
             }
-            if (key == (byte[])null)
+            if (key == null)
             {
                 throw new ArgumentNullException("key", "key is requried");
             }
@@ -102,8 +102,7 @@ namespace DaltaLin.AppServer
             try {
                 using (HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse())
                 {
-                    WakeRequestSession retVal = (WakeRequestSession)serializer.ReadObject(response.GetResponseStream());
-                    return retVal;
+                    return (WakeRequestSession)serializer.ReadObject(response.GetResponseStream());
                 }
             }
             catch(Exception ex) {
