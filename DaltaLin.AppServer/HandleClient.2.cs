@@ -66,15 +66,14 @@ namespace DaltaLin.AppServer
                 clientSocket.Close();
                 switch (pkt.action)
                 {
-                    case 0:
+                    case (int)ServerComm.Mode.Update:
                         lock (LockHolder.Lock)//Critical section starts, if it is a new session id ask the newly exposed URI to subscribe for push notifications
                         {
                             foreach (DaltaLin.Common.Client currentClient in clientList)
                             {
                                 if (pkt.machineName == currentClient.machineName)
                                 {
-                                    WakeServer server = null; 
-                                    server = new WakeServer(currentClient.WakeURI);
+                                    WakeServer server = new WakeServer(currentClient.WakeURI);
                                     if (bUseNotification)
                                         server.Unsubscribe(currentClient.SessionId);
                                     currentClient.SessionId = pkt.SessionId;
@@ -82,7 +81,6 @@ namespace DaltaLin.AppServer
                                     currentClient.WakeState = pkt.WakeState;
                                     newClient = false;
                                     ComputerListInfo.SessionUpdated = true;
-                                    server = null;
                                     server = new WakeServer(pkt.WakeURI);
                                     if (bUseNotification)
                                         server.Subscribe(pkt.SessionId);
@@ -101,8 +99,7 @@ namespace DaltaLin.AppServer
                                     clientList.AddLast(newcl);
                                     log.InfoFormat(" >> Client {0} added", clNo);
                                     ComputerListInfo.Updated = true;
-                                    WakeServer server = null;
-                                    server = new WakeServer(newcl.WakeURI);
+                                    WakeServer server = new WakeServer(newcl.WakeURI);
                                     if (bUseNotification)
                                         server.Subscribe(newcl.SessionId);
                                 }
@@ -113,7 +110,7 @@ namespace DaltaLin.AppServer
                             }
                         } //Critical section ends
                         break;
-                    case 1:
+                    case (int)ServerComm.Mode.Delete:
                         lock (LockHolder.Lock)//Critical section starts
                         {
                             if (clientList.Count > 0)

@@ -58,30 +58,30 @@ namespace DaltaLin.AppServer
                 jsonData = jsonData.Substring(0, _endIdx);
                 jsonData = jsonData + "}";
                 MemoryStream memStream = new MemoryStream(Encoding.ASCII.GetBytes(jsonData));
-                Common.Packet _c = _jsSerializer.ReadObject(memStream) as Common.Packet;
+                Common.Packet pkt = _jsSerializer.ReadObject(memStream) as Common.Packet;
                 log.InfoFormat(" >> From Client {0}; action={1}: machineName={2}: SessionId={3}; WakeURI={4}; WakeState={5}", clNo,
-                                                            _c.action, _c.machineName, _c.SessionId, _c.WakeURI, _c.WakeState);
+                                                            pkt.action, pkt.machineName, pkt.SessionId, pkt.WakeURI, pkt.WakeState);
                 clientSocket.Close();
 
-                switch (_c.action)
+                switch (pkt.action)
                 {
                     case ((int)Common.Constants.action.CLIENT_INFO):
                         lock (LockHolder.Lock)
                         {
-                            foreach (Common.Packet _p in computerList)
+                            foreach (Common.Packet computer in computerList)
                             {
-                                if (_c.machineName == _p.machineName)
+                                if (pkt.machineName == computer.machineName)
                                 {
-                                    _p.SessionId = _c.SessionId;
-                                    _p.WakeURI = _c.WakeURI;
-                                    _p.WakeState = _c.WakeState;
+                                    computer.SessionId = pkt.SessionId;
+                                    computer.WakeURI = pkt.WakeURI;
+                                    computer.WakeState = pkt.WakeState;
                                     newClient = false;
                                     ComputerListInfo.SessionUpdated = true;
                                 }
                             }
-                            if (newClient != false) {
-                                if (_c.SessionId != Guid.Empty) {
-                                    computerList.AddLast(_c);
+                            if (newClient) {
+                                if (pkt.SessionId != Guid.Empty) {
+                                    computerList.AddLast(pkt);
                                     log.InfoFormat(" >> Client {0} added", clNo);
                                     ComputerListInfo.Updated = true;
                                 }
@@ -93,11 +93,11 @@ namespace DaltaLin.AppServer
                     case ((int)Common.Constants.action.CLIENT_DOWN):
                         lock (LockHolder.Lock)
                         {
-                            foreach (Common.Packet _p in computerList)
+                            foreach (Common.Packet computer in computerList)
                             {
-                                if (_c.machineName == _p.machineName)
+                                if (pkt.machineName == computer.machineName)
                                 {
-                                    computerList.Remove(_p);
+                                    computerList.Remove(computer);
                                     ComputerListInfo.Updated = true;
                                     break;
                                 }
