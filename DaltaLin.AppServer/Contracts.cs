@@ -65,7 +65,7 @@ namespace DaltaLin.AppServer
             ExtendedStatus = (session.ExtendedStatus == null) ? string.Empty : session.ExtendedStatus;
             LastStateChange = DaltaLin.Common.CommonUtility.ISO8601UniversalDate(session.LastStateChange);
             LastKAReceived = DaltaLin.Common.CommonUtility.ISO8601UniversalDate(session.LastKAReceived);
-            KAPeriod = (Int32)session.KAPeriod;
+            KAPeriod = session.KAPeriod;
             WakeableIn = session.WakeableIn;
             LastWakeAttempt = DaltaLin.Common.CommonUtility.ISO8601UniversalDate(session.LastWakeAttempt);
         }
@@ -84,8 +84,7 @@ namespace DaltaLin.AppServer
         {
             if (session == null)
                 return null;
-            var wrSession = new WakeRequestSession(session);
-            return wrSession;
+            return new WakeRequestSession(session);
         }
     }
 

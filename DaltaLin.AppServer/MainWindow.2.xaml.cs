@@ -329,9 +329,7 @@ namespace DaltaLin.AppServer
                     {
                         //Update the UI for this client
                         Mouse.OverrideCursor = Cursors.Wait;
-                        WakeServer ws = null;
-
-                        ws = new WakeServer(item.WakeURI);
+                        WakeServer ws = new WakeServer(item.WakeURI);
                        
 
                         // An empty session id means the client never got a valid session, so no
@@ -440,9 +438,9 @@ namespace DaltaLin.AppServer
                             }
                             else
                             {
-                                WakeServer webServer = new WakeServer(item.WakeURI);
+                                WakeServer wakeServer = new WakeServer(item.WakeURI);
 
-                                if (webServer.WakeWithMessage(item.SessionId, Guid.Empty, ""))
+                                if (wakeServer.WakeWithMessage(item.SessionId, Guid.Empty, ""))
                                 {
                                     Message_Txt.ScrollToEnd();
                                     Message_Txt.AppendText("------\r\n");
@@ -495,11 +493,11 @@ namespace DaltaLin.AppServer
                             }
                             else
                             {
-                                WakeServer webServer = new WakeServer(item.WakeURI);
+                                WakeServer wakeServer = new WakeServer(item.WakeURI);
 
                                 // Passing this application's id makes the request targeted at it,
                                 // unlike the regular request, which passes Guid.Empty.
-                                if (webServer.WakeWithMessage(item.SessionId, appId, ""))
+                                if (wakeServer.WakeWithMessage(item.SessionId, appId, ""))
                                 {
                                     Message_Txt.ScrollToEnd();
                                     Message_Txt.AppendText("------\r\n");
@@ -547,11 +545,11 @@ namespace DaltaLin.AppServer
                             }
                             else
                             {
-                                WakeServer webServer = new WakeServer(item.WakeURI);
+                                WakeServer wakeServer = new WakeServer(item.WakeURI);
 
                                 // The "rw" message marks the request as relayed; the application
                                 // id is the same as for a targeted request.
-                                if (webServer.WakeWithMessage(item.SessionId, appId, "rw"))
+                                if (wakeServer.WakeWithMessage(item.SessionId, appId, "rw"))
                                 {
                                     Message_Txt.ScrollToEnd();
                                     Message_Txt.AppendText("------\r\n");
@@ -702,8 +700,7 @@ namespace DaltaLin.AppServer
             if (session == null)
                 return null;
 
-            var doSession = new NotificationSession(session, trustedServiceId);
-            return doSession;
+            return new NotificationSession(session, trustedServiceId);
         }
 
     }

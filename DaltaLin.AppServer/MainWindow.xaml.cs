@@ -79,7 +79,7 @@ namespace DaltaLin.AppServer
         /// </summary>
         private void timerRefreshComputerList()
         {
-            while (1 == 1)
+            while (true)
             {
                 Thread.Sleep(2000);
                 if (ComputerListInfo.Updated == true)
@@ -273,8 +273,7 @@ namespace DaltaLin.AppServer
                         // of this match.
                         Mouse.OverrideCursor = Cursors.Wait;
 
-                        WakeServer ws = null;
-                        ws = new WakeServer(pkt.WakeURI);
+                        WakeServer ws = new WakeServer(pkt.WakeURI);
                         
                         // Checked before GetSessionState so no request is sent for an empty
                         // session. The cursor is reset here because the return skips the reset at
@@ -316,10 +315,10 @@ namespace DaltaLin.AppServer
                             LastWakePacket_Txt.Text = wrs.LastWakeAttempt;
                             Wakeable_In_Txt.Text = wrs.WakeableIn.ToString();
 
-                            // The wake buttons are enabled only for status value 1 with WakeableIn
+                            // The wake buttons are enabled only for status SLEEPING with WakeableIn
                             // equal to -1. Any other WakeableIn is shown as a wait; for example,
                             // 30 gives "machine cannot be woken for: 30 seconds".
-                            if (wrs.Status == 1) 
+                            if (wrs.Status == (int)Constants.Status.SLEEPING)
                             {
                                 // but if machine is just going for sleeping, wait to wake
                                 if (wrs.WakeableIn == -1) 

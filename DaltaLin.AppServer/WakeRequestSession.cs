@@ -47,7 +47,7 @@ namespace DaltaLin.AppServer
             ExtendedStatus = session.ExtendedStatus == null ? string.Empty : session.ExtendedStatus;
             LastStateChange = CommonUtility.ISO8601UniversalDate(session.LastStateChange);
             LastKAReceived = CommonUtility.ISO8601UniversalDate(session.LastKAReceived);
-            KAPeriod = (int)session.KAPeriod;
+            KAPeriod = session.KAPeriod;
             WakeableIn = session.WakeableIn;
         }
 
