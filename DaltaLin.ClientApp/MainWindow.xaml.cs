@@ -59,7 +59,7 @@ namespace DaltaLin.ClientApp
             IntPtr broadcastHandle = new IntPtr(HWND_BROADCAST);
             // ES_CONTINUOUS keeps the display-required state in force until the next call from
             // this thread.
-            uint returnState = SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS | EXECUTION_STATE.ES_DISPLAY_REQUIRED);
+            SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS | EXECUTION_STATE.ES_DISPLAY_REQUIRED);
             // SC_MONITORPOWER with lParam -1 asks the monitor to power on, and it is posted to
             // every top-level window.
             PostMessage(broadcastHandle, WM_SYSCOMMAND, SC_MONITORPOWER, -1);
@@ -71,17 +71,17 @@ namespace DaltaLin.ClientApp
 
             serverIP = ConfigurationManager.AppSettings["ServerIP"];
             serverPort = ConfigurationManager.AppSettings["ServerPort"];
-            string tempuseServer = ConfigurationManager.AppSettings["UseServer"];
+            string useServerSetting = ConfigurationManager.AppSettings["UseServer"];
             // This runs outside the try below, so a missing or malformed AppId makes the Guid
             // constructor throw out of the window constructor.
             appId = new Guid(ConfigurationManager.AppSettings["AppId"]);
             log.Info("ServerIP = " + serverIP + ":" + serverPort);
-            log.Info("UseServer = " + tempuseServer);
+            log.Info("UseServer = " + useServerSetting);
             log.Info("AppId = " + appId);
 
             // Only the exact lowercase text "true" enables the server; "True" or a missing key
             // leaves it off.
-            if (tempuseServer == "true")
+            if (useServerSetting == "true")
                 useServer = true;
             else
                 useServer = false;
@@ -217,11 +217,9 @@ namespace DaltaLin.ClientApp
         #region Wake Callback Routines
         public void wake_WakeContextChanged(Wake wakeObj)
         {
-            Packet wTxPacket = new Packet();
             ContextInfo context = new ContextInfo();
 
             log.Info("WakeContextChanged");
-            wTxPacket.machineName = Dns.GetHostName();
             context.MaxSecondsInS0 = wakeObj.MaxSecondsInS0;
             context.SecondsNextNoWakeDuration = wakeObj.SecondsNextNoWakeDuration;
             dumpContextToGUIandLog(context);
@@ -249,7 +247,6 @@ namespace DaltaLin.ClientApp
             session.LastWakePacket = wakeObj.LastWakePacket;
             session.PlatformType = wakeObj.PlatformType;
             session.SubStatus = wakeObj.SubStatus;
-            session.WakeState = wakeObj.WakeState;
             session.WlanStatus = wakeObj.WlanStatus;
             dumpSessionToGUIandLog(session);
 
@@ -311,8 +308,6 @@ namespace DaltaLin.ClientApp
 
         private void wake_PlatformWokeUp(Wake wakeObj, bool targeted, string wakePacket)
         {
-            Packet packet = new Packet();
-            SessionInfo session = new SessionInfo();
             string type;
             string message;
 
@@ -320,8 +315,8 @@ namespace DaltaLin.ClientApp
             {
                 // The targeted payload is Base64 of UTF-8 text. Invalid Base64 throws
                 // FormatException, which is not caught in this handler.
-                byte[] x = Convert.FromBase64String(wakePacket);
-                type = System.Text.Encoding.UTF8.GetString(x);
+                byte[] messageBytes = Convert.FromBase64String(wakePacket);
+                type = System.Text.Encoding.UTF8.GetString(messageBytes);
 
                 log.Info("Targeted Remote Wake, message = " + type);
 
@@ -378,8 +373,8 @@ namespace DaltaLin.ClientApp
             LANStatus_Txt.Text = session[3].ToString();
             if(session[4] != null)
             {
-                byte[] x = Convert.FromBase64String(session[4].ToString()); 
-                string packetReceived = System.Text.Encoding.UTF8.GetString(x);
+                byte[] packetBytes = Convert.FromBase64String(session[4].ToString()); 
+                string packetReceived = System.Text.Encoding.UTF8.GetString(packetBytes);
                 LastWakePacket_Txt.Text = packetReceived;
             }
             else
